@@ -64,7 +64,7 @@ public sealed class MishimaTimeLiveDatabase : IDisposable
             int maxActiveSeries;
             using (var primary = new BinaryReader(File.OpenRead(path)))
             {
-                if (primary.ReadInt32() != Magic || primary.ReadInt32() != FormatVersion)
+                if (!HasHeader(primary))
                 {
                     return Result.Error<MishimaTimeLiveDatabase>(Refused($"'{path}' is not a database of this format."));
                 }
@@ -76,7 +76,7 @@ public sealed class MishimaTimeLiveDatabase : IDisposable
             var stream = new FileStream(path + ".wal", FileMode.Open);
             using (var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true))
             {
-                if (reader.ReadInt32() != Magic || reader.ReadInt32() != FormatVersion)
+                if (!HasHeader(reader))
                 {
                     stream.Dispose();
                     return Result.Error<MishimaTimeLiveDatabase>(Refused($"'{path}.wal' is not a WAL of this format."));
@@ -284,6 +284,8 @@ public sealed class MishimaTimeLiveDatabase : IDisposable
     }
 
     public void Dispose() => _wal?.Dispose();
+
+    private static bool HasHeader(BinaryReader reader) => reader.ReadInt32() == Magic && reader.ReadInt32() == FormatVersion;
 
     private static SimpleError Refused(string message) => new(string.Empty, message);
 
