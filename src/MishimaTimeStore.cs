@@ -14,14 +14,14 @@ public sealed class MishimaTimeStore : ITimeStore
     public Result<ITimeSession> Create(string databaseFilePath, int maxActiveSeries = 0)
     {
         Result<string> pathCheck = RequirePath(databaseFilePath);
-        if (!pathCheck.IsSuccess(out string directPath, out IError error))
+        if (!pathCheck.IsSuccess(out string path, out IError error))
         {
             return Result.Error<ITimeSession>(error);
         }
 
         // A maxActiveSeries of 0 is passed through unchanged; the library decides what it means.
         Result<MishimaTimeLiveDatabase> opened =
-            MishimaTimeLiveDatabaseFactory.TryCreateLive(new MishimaTimeCreateLiveOptions(directPath) { MaxActiveSeries = maxActiveSeries });
+            MishimaTimeLiveDatabaseFactory.TryCreateLive(new MishimaTimeCreateLiveOptions(path) { MaxActiveSeries = maxActiveSeries });
 
         if (!opened.IsSuccess(out MishimaTimeLiveDatabase? database, out IError openError))
         {
@@ -35,14 +35,14 @@ public sealed class MishimaTimeStore : ITimeStore
     /// <inheritdoc />
     public Result<ITimeSession> Open(string databaseFilePath)
     {
-        Result<string> pathCheck2 = RequirePath(databaseFilePath);
-        if (!pathCheck2.IsSuccess(out string openPath, out IError error))
+        Result<string> pathCheck = RequirePath(databaseFilePath);
+        if (!pathCheck.IsSuccess(out string path, out IError error))
         {
             return Result.Error<ITimeSession>(error);
         }
 
         Result<MishimaTimeLiveDatabase> opened =
-            MishimaTimeLiveDatabaseFactory.TryOpenLive(new MishimaTimeOpenLiveOptions(openPath));
+            MishimaTimeLiveDatabaseFactory.TryOpenLive(new MishimaTimeOpenLiveOptions(path));
 
         if (!opened.IsSuccess(out MishimaTimeLiveDatabase? database, out IError openError))
         {
