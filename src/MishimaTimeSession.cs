@@ -543,7 +543,6 @@ public sealed class MishimaTimeSession : ITimeSession
     {
         // Errors without a code are rebuilt through TimeErrors.Error from the message alone;
         // errors that have a code are passed on unchanged.
-        IError mapped = string.IsNullOrWhiteSpace(error.Code) ? TimeErrors.Error(error.Message) : error;
-        return mapped;
+        return string.IsNullOrWhiteSpace(error.Code) ? TimeErrors.Error(error.Message) : error;
     }
 }

@@ -74,8 +74,7 @@ public sealed class MishimaTimeStore : ITimeStore
 
     private static Result<ITimeSession> TransferSession(MishimaTimeLiveDatabase database)
     {
-        var session = new MishimaTimeSession(database);
-        return Result.Success<ITimeSession>(session);
+        return Result.Success<ITimeSession>(new MishimaTimeSession(database));
     }
 
     private static Result<string> RequirePath(string databaseFilePath)
@@ -92,7 +91,6 @@ public sealed class MishimaTimeStore : ITimeStore
 
     private static IError Map(IError error)
     {
-        IError mapped = string.IsNullOrWhiteSpace(error.Code) ? TimeErrors.Error(error.Message) : error;
-        return mapped;
+        return string.IsNullOrWhiteSpace(error.Code) ? TimeErrors.Error(error.Message) : error;
     }
 }
