@@ -1,6 +1,4 @@
-using System.Collections.Immutable;
 using MishimaTime;
-using MishimaWire;
 using Velreza.Result;
 using Velreza.Result.Errors;
 
@@ -63,7 +61,7 @@ public sealed class MishimaTimeStore : ITimeStore
 
         // Exists and Create/Open are separate steps, so a file created or removed in between can
         // make the chosen path fail.
-        if (!System.IO.File.Exists(path))
+        if (!File.Exists(path))
         {
             // The already trimmed path is passed on, and it is trimmed again with no change.
             return Create(path, maxActiveSeries);
