@@ -89,10 +89,10 @@ public sealed class MishimaTimeSession : ITimeSession
             return Result.Error<ulong>(TimeErrors.Error("Labels dictionary is required (use an empty dictionary for none).", "TM_INVALID_ARGUMENT"));
         }
 
-        var nativeKey = new global::MishimaTime.SeriesKey(key.MetricName, key.Labels);
-        Result<global::MishimaTime.SeriesId> result = _database.TryRegisterSeries(nativeKey);
+        var nativeKey = new SeriesKey(key.MetricName, key.Labels);
+        Result<SeriesId> result = _database.TryRegisterSeries(nativeKey);
 
-        if (result.IsSuccess(out global::MishimaTime.SeriesId id, out IError registerError))
+        if (result.IsSuccess(out SeriesId id, out IError registerError))
         {
             // Only the numeric id leaves the adapter; callers pass it back as seriesId to the
             // append and query methods.
@@ -112,7 +112,7 @@ public sealed class MishimaTimeSession : ITimeSession
         }
 
         // Series ids are not checked here; an unknown id is reported by the library's TryAppend.
-        Result result = _database.TryAppend(new global::MishimaTime.SeriesId(seriesId), timestampUnixNanos, value);
+        Result result = _database.TryAppend(new SeriesId(seriesId), timestampUnixNanos, value);
         if (result.IsSuccess())
         {
             return result;
@@ -135,13 +135,13 @@ public sealed class MishimaTimeSession : ITimeSession
 
         // The batch array keeps the caller's order and length; an empty list becomes an empty
         // array that is still sent to TryAppendBatch.
-        var batch = new global::MishimaTime.SamplePoint[samples.Count];
+        var batch = new SamplePoint[samples.Count];
         for (int i = 0; i < samples.Count; i++)
         {
-            batch[i] = new global::MishimaTime.SamplePoint(samples[i].TimestampUnixNanos, samples[i].Value);
+            batch[i] = new SamplePoint(samples[i].TimestampUnixNanos, samples[i].Value);
         }
 
-        Result result = _database.TryAppendBatch(new global::MishimaTime.SeriesId(seriesId), batch);
+        Result result = _database.TryAppendBatch(new SeriesId(seriesId), batch);
         if (result.IsSuccess())
         {
             return result;
@@ -162,10 +162,10 @@ public sealed class MishimaTimeSession : ITimeSession
 
         // Range is half-open, so a sample stamped exactly at toExclusive is not returned; limit is
         // passed on unchecked.
-        Result<IReadOnlyList<global::MishimaTime.SamplePoint>> result =
-            _database.TryQueryRange(new global::MishimaTime.SeriesId(seriesId), fromInclusive, toExclusive, limit);
+        Result<IReadOnlyList<SamplePoint>> result =
+            _database.TryQueryRange(new SeriesId(seriesId), fromInclusive, toExclusive, limit);
 
-        if (!result.IsSuccess(out IReadOnlyList<global::MishimaTime.SamplePoint> points, out IError queryError))
+        if (!result.IsSuccess(out IReadOnlyList<SamplePoint> points, out IError queryError))
         {
             return Result.Error<IReadOnlyList<TimeSample>>(Map(queryError));
         }
@@ -190,8 +190,8 @@ public sealed class MishimaTimeSession : ITimeSession
             return Result.Error<TimeSample?>(error);
         }
 
-        Result<global::MishimaTime.SamplePoint?> result = _database.TryLast(new global::MishimaTime.SeriesId(seriesId));
-        if (!result.IsSuccess(out global::MishimaTime.SamplePoint? point, out IError lastError))
+        Result<SamplePoint?> result = _database.TryLast(new SeriesId(seriesId));
+        if (!result.IsSuccess(out SamplePoint? point, out IError lastError))
         {
             return Result.Error<TimeSample?>(Map(lastError));
         }
@@ -251,7 +251,7 @@ public sealed class MishimaTimeSession : ITimeSession
             return Result.Error<ulong>(decodeError);
         }
 
-        Result<ulong> result = _database.TryAppendEvent(new global::MishimaTime.EventTableId(tableId), timestampUnixNanos, nativeCells);
+        Result<ulong> result = _database.TryAppendEvent(new EventTableId(tableId), timestampUnixNanos, nativeCells);
         if (result.IsSuccess(out ulong id, out IError appendError))
         {
             return Result.Success(id);
@@ -270,7 +270,7 @@ public sealed class MishimaTimeSession : ITimeSession
         }
 
         Result<IReadOnlyList<WideEventRecord>> result =
-            _database.TryQueryEvents(new global::MishimaTime.EventTableId(tableId), fromInclusive, toExclusive, limit);
+            _database.TryQueryEvents(new EventTableId(tableId), fromInclusive, toExclusive, limit);
 
         if (!result.IsSuccess(out IReadOnlyList<WideEventRecord> records, out IError queryError))
         {
@@ -302,7 +302,7 @@ public sealed class MishimaTimeSession : ITimeSession
         }
 
         Result<IReadOnlyList<WideEventRecord>> result =
-            _database.TryLookupInverted(new global::MishimaTime.EventTableId(tableId), fieldOrdinal, exactValue, limit);
+            _database.TryLookupInverted(new EventTableId(tableId), fieldOrdinal, exactValue, limit);
 
         if (!result.IsSuccess(out IReadOnlyList<WideEventRecord> records, out IError lookupError))
         {
@@ -330,7 +330,7 @@ public sealed class MishimaTimeSession : ITimeSession
         }
 
         Result<IReadOnlyList<EventSearchHit>> result =
-            _database.TrySearchFullText(new global::MishimaTime.EventTableId(tableId), fieldOrdinal, query, limit);
+            _database.TrySearchFullText(new EventTableId(tableId), fieldOrdinal, query, limit);
 
         if (!result.IsSuccess(out IReadOnlyList<EventSearchHit> hits, out IError searchError))
         {
@@ -387,7 +387,7 @@ public sealed class MishimaTimeSession : ITimeSession
                 new EventFieldSpec(
                     field.Name,
                     wireType,
-                    (EventFieldIndexKind)(int)field.IndexKind));
+                    (EventFieldIndexKind)field.IndexKind));
         }
 
         // The schema constructor throws ArgumentException for things like a bad table name or bad
