@@ -38,10 +38,10 @@ public sealed class MishimaTimeSession : ITimeSession
             return Result.Error<TimeDoctorReport>(error);
         }
 
-        Result<global::MishimaTime.TimeDoctorReport> native = _database.TryDoctor();
+        Result<global::MishimaTime.TimeDoctorReport> result = _database.TryDoctor();
         // Every field is copied one to one into the adapter's own report type, so callers never
         // see the library's report type.
-        Result<TimeDoctorReport> mapped = native.Map(static native =>
+        Result<TimeDoctorReport> mapped = result.Map(static native =>
             new TimeDoctorReport(
                 native.PrimaryPath,
                 native.WalPath,
