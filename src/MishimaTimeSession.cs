@@ -340,8 +340,7 @@ public sealed class MishimaTimeSession : ITimeSession
         var converted = new TimeSearchHit[hits.Count];
         for (int i = 0; i < hits.Count; i++)
         {
-            // Hits keep the order the library returns, presumably by Score, though this code does
-            // not check it.
+            // Hits keep the order the library returns.
             converted[i] = new TimeSearchHit(hits[i].EventId, hits[i].TimestampUnixNanos, hits[i].Score);
         }
 
